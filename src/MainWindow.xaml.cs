@@ -18,9 +18,9 @@ namespace Example05_3DAnimation01
         // 球面の半径
         private const double RADIUS = 10;
         // 1周期は4秒
-        private const double TIME1 = 4;
+        private const double ROTATION_TIME = 4;
         // 移動は楕円なので2周期は8秒
-        private const double TIME2 = 8;
+        private const double ORBIT_TIME = 8;
 
         private AnimationClock _clockSR;  // Rorateアニメ用Clock
         private AnimationClock _clockTrX; // Translateアニメ用Clock
@@ -129,7 +129,7 @@ namespace Example05_3DAnimation01
             // and is then moved along the orbit.
             tf3dg.Children.Add(new RotateTransform3D(axisangle));
             // アニメーション値は角度 0→360    アニメーション時間は四秒
-            DoubleAnimation _anime = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(TIME1)));
+            DoubleAnimation _anime = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(ROTATION_TIME)));
             _anime.RepeatBehavior = RepeatBehavior.Forever;
             _clockSR = _anime.CreateClock();
             axisangle.ApplyAnimationClock(AxisAngleRotation3D.AngleProperty, this._clockSR);
@@ -145,8 +145,8 @@ namespace Example05_3DAnimation01
             tf3dg.Children.Add(translateX);
             // 楕円の座標がアニメーション時間内に移動した時の座標を順次、代入　横軸移動はパスのリストを0番目の値で使用。　アニメーション時間を8秒として2周する。
             DoubleAnimationUsingPath _anime02 = new DoubleAnimationUsingPath();
-            _anime02.Duration = new Duration(TimeSpan.FromSeconds(TIME2));
-            // Over TIME2 (8 s) the path is traced once, so the orbit takes 8 s while the spin
+            _anime02.Duration = new Duration(TimeSpan.FromSeconds(ORBIT_TIME));
+            // Over ORBIT_TIME (8 s) the path is traced once, so the orbit takes 8 s while the spin
             // takes 4 s, giving two turns per lap.
             _anime02.PathGeometry = PathGeometry.CreateFromGeometry(ellip);
             _anime02.Source = PathAnimationSource.X;
@@ -163,7 +163,7 @@ namespace Example05_3DAnimation01
             tf3dg.Children.Add(translateZ);
             // 楕円の座標がアニメーション時間内に移動した時の座標を順次、代入　奥行き軸移動はパスのリストを1番目の値で使用。　アニメーション時間を8秒として2周する。
             DoubleAnimationUsingPath _anime03 = new DoubleAnimationUsingPath();
-            _anime03.Duration = new Duration(TimeSpan.FromSeconds(TIME2));
+            _anime03.Duration = new Duration(TimeSpan.FromSeconds(ORBIT_TIME));
             _anime03.PathGeometry = PathGeometry.CreateFromGeometry(ellip);
             // The path's Y value drives the depth offset here, not the screen vertical.
             _anime03.Source = PathAnimationSource.Y;
@@ -189,9 +189,9 @@ namespace Example05_3DAnimation01
         {
 
             int fps = 48; // 1秒あたりのフレーム数
-            // 48 fps times TIME2 (8 s) gives 384 frames, sampled at t = 0, 1/48, ... 383/48, so
+            // 48 fps times ORBIT_TIME (8 s) gives 384 frames, sampled at t = 0, 1/48, ... 383/48, so
             // the last frame stops just short of 8 s and the loop wraps cleanly.
-            int N = (int)(fps * TIME2); // 全フレーム数
+            int N = (int)(fps * ORBIT_TIME); // 全フレーム数
             var timeRange = Enumerable.Range(0, N).Select(t => (double)t / fps); // 0~8秒
 
             var aviManager = new AviManager(filepath, false);
