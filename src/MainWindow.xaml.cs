@@ -129,9 +129,9 @@ namespace Example05_3DAnimation01
             // and is then moved along the orbit.
             tf3dg.Children.Add(new RotateTransform3D(axisangle));
             // アニメーション値は角度 0→360    アニメーション時間は四秒
-            DoubleAnimation _anime = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(ROTATION_TIME)));
-            _anime.RepeatBehavior = RepeatBehavior.Forever;
-            _clockSR = _anime.CreateClock();
+            DoubleAnimation rotateAnime = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(ROTATION_TIME)));
+            rotateAnime.RepeatBehavior = RepeatBehavior.Forever;
+            _clockSR = rotateAnime.CreateClock();
             axisangle.ApplyAnimationClock(AxisAngleRotation3D.AngleProperty, this._clockSR);
             // The clock is stopped right away so the cube rests at angle 0 until Start is pressed.
             _clockSR.Controller.Stop();
@@ -144,14 +144,14 @@ namespace Example05_3DAnimation01
             TranslateTransform3D translateX = new TranslateTransform3D();
             tf3dg.Children.Add(translateX);
             // 楕円の座標がアニメーション時間内に移動した時の座標を順次、代入　横軸移動はパスのリストを0番目の値で使用。　アニメーション時間を8秒として2周する。
-            DoubleAnimationUsingPath _anime02 = new DoubleAnimationUsingPath();
-            _anime02.Duration = new Duration(TimeSpan.FromSeconds(ORBIT_TIME));
+            DoubleAnimationUsingPath translateXAnime = new DoubleAnimationUsingPath();
+            translateXAnime.Duration = new Duration(TimeSpan.FromSeconds(ORBIT_TIME));
             // Over ORBIT_TIME (8 s) the path is traced once, so the orbit takes 8 s while the spin
             // takes 4 s, giving two turns per lap.
-            _anime02.PathGeometry = PathGeometry.CreateFromGeometry(ellip);
-            _anime02.Source = PathAnimationSource.X;
-            _anime02.RepeatBehavior = RepeatBehavior.Forever;
-            _clockTrX = _anime02.CreateClock();
+            translateXAnime.PathGeometry = PathGeometry.CreateFromGeometry(ellip);
+            translateXAnime.Source = PathAnimationSource.X;
+            translateXAnime.RepeatBehavior = RepeatBehavior.Forever;
+            _clockTrX = translateXAnime.CreateClock();
             translateX.ApplyAnimationClock(TranslateTransform3D.OffsetXProperty, this._clockTrX);
             _clockTrX.Controller.Stop();
 
@@ -162,13 +162,13 @@ namespace Example05_3DAnimation01
             TranslateTransform3D translateZ = new TranslateTransform3D();
             tf3dg.Children.Add(translateZ);
             // 楕円の座標がアニメーション時間内に移動した時の座標を順次、代入　奥行き軸移動はパスのリストを1番目の値で使用。　アニメーション時間を8秒として2周する。
-            DoubleAnimationUsingPath _anime03 = new DoubleAnimationUsingPath();
-            _anime03.Duration = new Duration(TimeSpan.FromSeconds(ORBIT_TIME));
-            _anime03.PathGeometry = PathGeometry.CreateFromGeometry(ellip);
+            DoubleAnimationUsingPath translateZAnime = new DoubleAnimationUsingPath();
+            translateZAnime.Duration = new Duration(TimeSpan.FromSeconds(ORBIT_TIME));
+            translateZAnime.PathGeometry = PathGeometry.CreateFromGeometry(ellip);
             // The path's Y value drives the depth offset here, not the screen vertical.
-            _anime03.Source = PathAnimationSource.Y;
-            _anime03.RepeatBehavior = RepeatBehavior.Forever;
-            _clockTrZ = _anime03.CreateClock();
+            translateZAnime.Source = PathAnimationSource.Y;
+            translateZAnime.RepeatBehavior = RepeatBehavior.Forever;
+            _clockTrZ = translateZAnime.CreateClock();
             translateZ.ApplyAnimationClock(TranslateTransform3D.OffsetZProperty, this._clockTrZ);
             _clockTrZ.Controller.Stop();
 
