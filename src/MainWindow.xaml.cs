@@ -110,8 +110,7 @@ namespace Example05_3DAnimation01
             for (int i = 0; i < 6; i++)
             {
                 // Model3D(Cube面)を生成
-                GeometryModel3D gm3d = GModel3D(new SolidColorBrush(colors[i]), point3Dcollections[i]);
-                group.Children.Add(gm3d);
+                group.Children.Add(GModel3D(new SolidColorBrush(colors[i]), point3Dcollections[i]));
             }
 
             //Model3DGroupをModelUIElement3Dの子要素として追加
