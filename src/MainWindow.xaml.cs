@@ -22,7 +22,7 @@ namespace Example05_3DAnimation01
         // 移動は楕円なので2周期は8秒
         private const double ORBIT_TIME = 8;
 
-        private AnimationClock _clockSR;  // Rorateアニメ用Clock
+        private AnimationClock _clockSR;  // Rotateアニメ用Clock
         private AnimationClock _clockTrX; // Translateアニメ用Clock
         private AnimationClock _clockTrZ; // Translateアニメ用Clock
 
